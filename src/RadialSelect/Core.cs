@@ -34,7 +34,7 @@ namespace ZenbeFen
 
             try
             {
-                Harmony.CreateAndPatchAll(typeof(Patches), "com.jalrero.valheim.zenbefen." + Me);
+                new Harmony("com.jalrero.valheim.zenbefen." + Me).CreateClassProcessor(typeof(Patches)).Patch();
                 Log.LogInfo("character select: patched FejdStartup.UpdateCharacterList + ClearCharacterPreview (runs unless another Lanrorio copy outranks this one)");
             }
             catch (Exception ex) { Log.LogWarning("character select not patched, vanilla screen stays: " + ex.Message); }

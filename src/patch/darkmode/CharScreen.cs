@@ -109,6 +109,26 @@ internal sealed class CharScreen : MonoBehaviour
         public GameObject Bar;
     }
 
+    /// <summary>A row's pointer handler: it reports the pointer entering and leaving, and slides the row's body toward Slide.</summary>
+    private sealed class RowEvents : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
+    {
+        public RectTransform Body;
+        public Action Enter;
+        public Action Exit;
+        public float Slide;
+
+        public void OnPointerEnter(PointerEventData eventData) => Enter?.Invoke();
+
+        public void OnPointerExit(PointerEventData eventData) => Exit?.Invoke();
+
+        private void Update()
+        {
+            Vector2 at = Body.anchoredPosition;
+            at.x = Mathf.MoveTowards(at.x, Slide, SlidePx / SlideTime * Time.deltaTime);
+            Body.anchoredPosition = at;
+        }
+    }
+
     internal static CharScreen For(FejdStartup fs)
     {
         if (Instance != null && Instance._fs == fs)
