@@ -124,43 +124,43 @@ string Hex(Color c) => "#" + ColorUtility.ToHtmlStringRGBA(c);
 
 void Print()
 {
-    List<string> out_ = new();
+    List<string> lines = new();
     RectTransform menu = CharPanel();
     if (menu == null)
     {
-        out_.Add("panel: none, the vanilla screen shows");
+        lines.Add("panel: none, the vanilla screen shows");
     }
     else
     {
-        out_.Add($"panel: {(menu.gameObject.activeSelf ? "shown" : "hidden")}, scale {menu.localScale.x:0.00}");
+        lines.Add($"panel: {(menu.gameObject.activeSelf ? "shown" : "hidden")}, scale {menu.localScale.x:0.00}");
         TMP_Text[] heading = menu.GetComponentsInChildren<TMP_Text>(true).Where(t => t.transform.parent == menu).ToArray();
-        out_.Add("  " + string.Join(" | ", heading.Select(t => t.text)));
+        lines.Add("  " + string.Join(" | ", heading.Select(t => t.text)));
         foreach (Button row in Rows())
         {
             string[] cells = row.GetComponentsInChildren<TMP_Text>(true).Select(t => t.text).ToArray();
-            out_.Add($"  {(row.transform.Find("Selected").gameObject.activeSelf ? ">" : " ")} {string.Join("  ", cells)}");
+            lines.Add($"  {(row.transform.Find("Selected").gameObject.activeSelf ? ">" : " ")} {string.Join("  ", cells)}");
         }
 
         TMP_Text empty = menu.GetComponentsInChildren<TMP_Text>(true).First(t => t.text == "No characters yet");
         if (empty.gameObject.activeSelf)
         {
-            out_.Add("  No characters yet");
+            lines.Add("  No characters yet");
         }
 
         foreach (Button b in menu.GetComponentsInChildren<Button>().Where(b => b.transform.parent == menu))
         {
             RectTransform rt = (RectTransform) b.transform;
             TMP_Text label = b.GetComponentsInChildren<TMP_Text>(true).FirstOrDefault();
-            out_.Add($"  [{b.name}] at ({rt.offsetMin.x:0}, {776f - rt.offsetMax.y:0}) label {(label == null ? "none" : Hex(label.color))}");
+            lines.Add($"  [{b.name}] at ({rt.offsetMin.x:0}, {776f - rt.offsetMax.y:0}) label {(label == null ? "none" : Hex(label.color))}");
         }
 
-        out_.Add($"  vanilla button bar: {(fs.m_selectCharacterPanel.transform.Find("BottomWindow").gameObject.activeSelf ? "shown" : "hidden")}");
+        lines.Add($"  vanilla button bar: {(fs.m_selectCharacterPanel.transform.Find("BottomWindow").gameObject.activeSelf ? "shown" : "hidden")}");
     }
 
     GameObject logo = GameObject.Find("RuneUI_Logo");
     if (logo != null)
     {
-        out_.Add("logo: " + string.Join(" ", logo.GetComponentsInChildren<TMP_Text>().Select(t => t.text)));
+        lines.Add("logo: " + string.Join(" ", logo.GetComponentsInChildren<TMP_Text>().Select(t => t.text)));
     }
 
     foreach (Player p in Object.FindObjectsOfType<Player>())
@@ -169,16 +169,16 @@ void Print()
         int state = anim.GetCurrentAnimatorStateInfo(0).fullPathHash;
         string playing = anim.parameters.FirstOrDefault(x => x.nameHash == state)?.name ?? "idle";
         bool sits = anim.GetBool("attach_chair") || anim.GetBool("emote_sit");
-        out_.Add($"fire: {p.m_playerName} at {p.transform.position} {(sits ? "sits" : "stands")}, {playing}, holds {p.m_rightItem?.m_name ?? "nothing"}");
+        lines.Add($"fire: {p.m_playerName} at {p.transform.position} {(sits ? "sits" : "stands")}, {playing}, holds {p.m_rightItem?.m_name ?? "nothing"}");
     }
 
-    out_.Add("camera marker: " + fs.m_cameraMarkerCharacter.position);
-    out_.Add("lights: " + string.Join(", ", Object.FindObjectsOfType<Light>().Select(l => $"{l.name} {Hex(l.color)} x{l.intensity:0.00}")));
+    lines.Add("camera marker: " + fs.m_cameraMarkerCharacter.position);
+    lines.Add("lights: " + string.Join(", ", Object.FindObjectsOfType<Light>().Select(l => $"{l.name} {Hex(l.color)} x{l.intensity:0.00}")));
     CraftingStation cauldron = Object.FindObjectsOfType<CraftingStation>().FirstOrDefault();
-    out_.Add(cauldron == null ? "cauldron: none" : $"cauldron: at {cauldron.transform.position}, area marker {(cauldron.m_areaMarker.activeSelf ? "on" : "off")}, fire {(cauldron.m_haveFireObject.activeSelf ? "on" : "off")}");
-    out_.AddRange(log.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => "log: " + l));
+    lines.Add(cauldron == null ? "cauldron: none" : $"cauldron: at {cauldron.transform.position}, area marker {(cauldron.m_areaMarker.activeSelf ? "on" : "off")}, fire {(cauldron.m_haveFireObject.activeSelf ? "on" : "off")}");
+    lines.AddRange(log.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => "log: " + l));
     log.GetStringBuilder().Clear();
-    screen.WriteLine(string.Join("\n", out_) + "\n");
+    screen.WriteLine(string.Join("\n", lines) + "\n");
 }
 
 RectTransform CharPanel() => GameObject.Find("GUI").GetComponentsInChildren<RectTransform>(true).FirstOrDefault(t => t.name == "ZenbeFen_Menu");
