@@ -31,6 +31,12 @@ namespace UnityEngine
             {
                 animator.Step();
             }
+
+            // What was destroyed during the frame goes at its end.
+            while (Object.Doomed.Count > 0)
+            {
+                Object.DestroyNow(Object.Doomed.Dequeue());
+            }
         }
 
         /// <summary>Destroys every object, as loading another scene does.</summary>
@@ -38,7 +44,7 @@ namespace UnityEngine
         {
             foreach (GameObject go in Objects.ToArray())
             {
-                Object.Destroy(go);
+                Object.DestroyNow(go);
             }
         }
 
@@ -47,6 +53,7 @@ namespace UnityEngine
 
     public class Object
     {
+        internal static readonly Queue<Object> Doomed = new();
         internal bool Destroyed;
 
         public virtual string name { get; set; }
@@ -58,8 +65,11 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object => Engine.Active<T>().ToArray();
 
+        /// <summary>Destroys an object at the end of the frame, as Unity does; until then it still stands in the scene.</summary>
+        public static void Destroy(Object o) => Doomed.Enqueue(o);
+
         /// <summary>Destroys an object with its children, or a component, calling OnDestroy on what goes.</summary>
-        public static void Destroy(Object o)
+        internal static void DestroyNow(Object o)
         {
             if (o == null)
             {
@@ -70,7 +80,7 @@ namespace UnityEngine
             {
                 foreach (Transform child in go.transform.Children.ToArray())
                 {
-                    Destroy(child.gameObject);
+                    DestroyNow(child.gameObject);
                 }
 
                 foreach (Component c in go.Components.ToArray())

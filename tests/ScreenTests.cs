@@ -114,6 +114,13 @@ public class ScreenTests
         Vector3 stand = Host.At("Bjorn").transform.position;
         Assert.Equal(2.3f, new Vector3(stand.x, 0f, stand.z).magnitude, 3);
 
+        // Choosing one from outside the lineup builds it again, the new benches on the ground where the old ones stood.
+        Host.Rows().Single(r => Host.Cells(r)[0] == "Gudrun").onClick.Invoke();
+        Host.Run(Host.Frame);
+        Transform[] benches = Object.FindObjectsOfType<Transform>().Where(t => t.name == "piece_logbench01(Clone)").ToArray();
+        Assert.Equal(2, benches.Length);
+        Assert.All(benches, t => Assert.Equal(0f, t.position.y));
+
         fs.m_csNewButton.onClick.Invoke();
         Host.Run(Host.Frame);
         Assert.Empty(Object.FindObjectsOfType<Player>());
@@ -170,6 +177,7 @@ public class ScreenTests
         GameObject preview = Host.Preview(fs);
 
         Host.Rows()[0].onClick.Invoke();
+        Host.Run(Host.Frame);
         Assert.True(preview == null);
         Assert.Equal(0, Puffs());
 
@@ -194,6 +202,7 @@ public class ScreenTests
         fs = Host.Load(Host.Saves("local/astrid:Astrid@3"));
         Transform bar = fs.m_selectCharacterPanel.transform.Find("BottomWindow");
         Object.Destroy(bar.Find("ManageSaves").gameObject);
+        Host.Run(Host.Frame);
         Host.Show(fs);
         Assert.True(bar.gameObject.activeSelf);
         Assert.Contains("vanilla button bar left up", Host.Log.ToString());
@@ -311,6 +320,7 @@ public class ScreenTests
 
         File.Delete(Path.Combine(saves, "cloud", "bjorn.fch"));
         Host.UpdateList(fs);
+        Host.Run(Host.Frame);
         Assert.Equal(new[] {"Bjorn", "CLOUD", ""}, Host.Cells(Host.Rows()[1]));
     }
 

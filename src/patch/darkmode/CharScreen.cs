@@ -489,6 +489,8 @@ internal sealed class CharScreen : MonoBehaviour
         {
             if (bench != null)
             {
+                // Out of the ground rays now: it goes only at the end of the frame.
+                bench.SetActive(false);
                 Destroy(bench);
             }
         }
