@@ -448,7 +448,7 @@ internal sealed class CharScreen : MonoBehaviour
 
     private void Click(PlayerProfile p)
     {
-        bool startIt = ReferenceEquals(p, _lastClick) && Time.unscaledTime - _lastClickTime < 0.4f;
+        bool startIt = ReferenceEquals(p, _lastClick) && Time.unscaledTime - _lastClickTime < DoubleClick;
         _lastClick = startIt ? null : p;
         _lastClickTime = Time.unscaledTime;
         Select(p);
@@ -1486,7 +1486,7 @@ internal sealed class CharScreen : MonoBehaviour
             hover.Enter = () =>
             {
                 _rowHover = true;
-                hover.Slide = 2f;
+                hover.Slide = SlidePx;
                 bg.color = mark.gameObject.activeSelf ? RowSelectedHover : RowHover;
 
                 Slot over = _slots.FirstOrDefault(x => x.P == p);
