@@ -838,10 +838,9 @@ internal sealed class CharScreen : MonoBehaviour
     {
         s_rune = true;
         s_runePx = Mathf.Max(1f, canvas.scaleFactor);
-        const string t = "LanrorioRuneUI.Theme";
 
-        object accent = AccessTools.Field(AccessTools.TypeByName(t), "Accent")?.GetValue(null);
-        Color accentColor = accent is Color c ? c : (Color) new Color32(255, 183, 92, 255);
+        object accent = AccessTools.Field(AccessTools.TypeByName("LanrorioRuneUI.Theme"), "Accent")?.GetValue(null);
+        Color accentColor = accent is Color c ? c : new Color32(255, 183, 92, 255);
         if (AccessTools.Property(AccessTools.TypeByName("LanrorioRuneUI.Fonts"), "Regular")?.GetValue(null) is TMP_FontAsset rune)
         {
             _font = rune;
@@ -1317,10 +1316,10 @@ internal sealed class CharScreen : MonoBehaviour
 
         // ImageConversion is looked up by reflection.
         Texture2D tex = new(2, 2, TextureFormat.RGBA32, false) {wrapMode = TextureWrapMode.Clamp};
-        System.Type imageConversion = AccessTools.TypeByName("UnityEngine.ImageConversion");
-        System.Reflection.MethodInfo loadImage = imageConversion == null
+        Type imageConversion = AccessTools.TypeByName("UnityEngine.ImageConversion");
+        MethodInfo loadImage = imageConversion == null
             ? null
-            : Enumerable.FirstOrDefault(imageConversion.GetMethods(BindingFlags.Public | BindingFlags.Static),
+            : imageConversion.GetMethods(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(
                 m => m.Name == "LoadImage" && m.GetParameters() is {Length: 3} p && p[1].ParameterType == typeof(byte[]));
         if (loadImage == null || !(bool) loadImage.Invoke(null, new object[] {tex, File.ReadAllBytes(path), false}))
         {
@@ -1370,8 +1369,7 @@ internal sealed class CharScreen : MonoBehaviour
         b.transition = Selectable.Transition.ColorTint;
         ColorBlock c = b.colors;
 
-        Color rolled = new(0.66f, 0.64f, 0.60f);
-        c.selectedColor = c.normalColor = rolled;
+        c.selectedColor = c.normalColor = new Color(0.66f, 0.64f, 0.60f);
         c.highlightedColor = new Color(1f, 0.92f, 0.72f);
         c.pressedColor = new Color(0.55f, 0.5f, 0.42f);
         c.disabledColor = new Color(0.45f, 0.45f, 0.45f, 0.6f);
