@@ -523,9 +523,9 @@ internal sealed class CharScreen : MonoBehaviour
 
                 // Where a sitter stands up to play an emote: a step forward from the seat.
                 s.Pos = c.m_attachPoint.position;
-                Vector3 out_ = c.m_attachPoint.forward;
-                out_.y = 0f;
-                Vector3 stand = s.Pos + out_.normalized * StandOut;
+                Vector3 outward = c.m_attachPoint.forward;
+                outward.y = 0f;
+                Vector3 stand = s.Pos + outward.normalized * StandOut;
                 stand.y = Ground(stand);
                 s.Stand = stand;
             }
@@ -1506,10 +1506,10 @@ internal sealed class CharScreen : MonoBehaviour
             TMP_Text name = Text(body, p.GetName(), NameSize, Gold);
             Fill(name.rectTransform, Vector2.zero, new Vector2(0.4f, 1f), new Vector2(14f, 0f), Vector2.zero);
 
-            TMP_Text cloud = Text(body, Source(p).ToUpperInvariant(), MetaSize, Meta);
-            cloud.characterSpacing = 2f;
-            cloud.alignment = TextAlignmentOptions.Center;
-            Fill(cloud.rectTransform, new Vector2(0.4f, 0f), new Vector2(0.55f, 1f), Vector2.zero, Vector2.zero);
+            TMP_Text source = Text(body, Source(p).ToUpperInvariant(), MetaSize, Meta);
+            source.characterSpacing = 2f;
+            source.alignment = TextAlignmentOptions.Center;
+            Fill(source.rectTransform, new Vector2(0.4f, 0f), new Vector2(0.55f, 1f), Vector2.zero, Vector2.zero);
 
             TMP_Text played = Text(body, Played(p), MetaSize, Meta);
             played.alignment = TextAlignmentOptions.MidlineRight;

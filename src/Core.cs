@@ -43,7 +43,7 @@ namespace ZenbeFen
         private static readonly string Me = typeof(Core).Assembly.GetName().Name;
     }
 
-    /// Runtime hooks for FejdStartup (the game's class, not our definition).
+    /// <summary>Runtime hooks on the game's FejdStartup.</summary>
     internal static class Patches
     {
         [HarmonyPatch(typeof(FejdStartup), "UpdateCharacterList")]
